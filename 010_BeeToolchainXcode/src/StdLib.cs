@@ -1,0 +1,14 @@
+using Bee.NativeProgramSupport;
+using NiceIO;
+
+namespace Bee.Toolchain.Xcode
+{
+    /// <summary>
+    /// Standard C++ library choice; XcodeToolchain defaults to libcpp.
+    /// </summary>
+    public enum StdLib
+    {
+        libcpp,
+        libstdcpp
+    }
+}
