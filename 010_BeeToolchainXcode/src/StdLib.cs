@@ -1,6 +1,3 @@
-using Bee.NativeProgramSupport;
-using NiceIO;
-
 namespace Bee.Toolchain.Xcode
 {
     /// <summary>

@@ -9,5 +9,7 @@ namespace Bee.Stevedore.Program
     public class HttpStatusException : HumaneException
     {
         public int StatusCode { get; }
+
+        public HttpStatusException(string message) : base(message) {}
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using NiceIO;
 using Bee.Core;
 
 namespace Bee.DotNet

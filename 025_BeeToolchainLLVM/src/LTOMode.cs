@@ -1,6 +1,4 @@
 using Bee.Core;
-using Bee.NativeProgramSupport;
-using NiceIO;
 
 namespace Bee.Toolchain.LLVM
 {
