@@ -6,7 +6,6 @@ using Bee.Util;
 namespace Bee.Web
 {
     using Bee.Core;
-    using Bee.Db;
     using Bee;
 
     internal class ControllerInfo

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+namespace Bee.Core
+{
+    /// <summary>
+    /// Reaches one type's attributes, methods, properties and instances, so callers need no reflection.
+    /// </summary>
+    public interface IEntityProxy
+    {
+        T GetCustomerAttribute<T>() where T : Attribute;
+        List<MethodSchema> GetMethodList();
+        object CreateInstance();
+        object GetPropertyValue(object obj, string propName);
+        void SetPropertyValue(object obj, string propName, object val);
+        object Invoke(object obj, string methodName, BeeDataAdapter dataAdapter);
+    }
+}

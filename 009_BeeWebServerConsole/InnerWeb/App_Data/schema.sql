@@ -1,0 +1,21 @@
+create table User (
+  Id integer primary key autoincrement,
+  UserName text,
+  DepartmentId integer,
+  Sex integer,
+  Birthday datetime,
+  Nation text,
+  PartyId integer,
+  EducationId integer,
+  Jiguan text,
+  MarryId integer,
+  HealthId integer,
+  ShenFenId text,
+  Phone text,
+  Address text,
+  Abode text,
+  Remark text,
+  UserId integer,
+  CreateTime datetime,
+  UpdateTime datetime
+);
