@@ -18,8 +18,7 @@ namespace Bee.Data
 
         public DbSession(string connectionName, bool useTransaction)
         {
-            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[connectionName]
-                ?? throw new ArgumentException("No connection string named " + connectionName, nameof(connectionName));
+            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[connectionName];
             this.connection = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection();
             this.connection.ConnectionString = settings.ConnectionString;
             this.connection.Open();
