@@ -25,8 +25,6 @@ namespace Bee.Core
 
         public object CreateInstance() => Activator.CreateInstance(this.type);
 
-        public object GetPropertyValue(object obj, string propName) => this.FindProperty(propName)?.GetValue(obj);
-
         /// <summary>
         /// Any casing of the name is accepted; an unknown name, null and DBNull leave the object unchanged.
         /// </summary>

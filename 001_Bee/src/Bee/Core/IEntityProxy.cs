@@ -11,7 +11,6 @@ namespace Bee.Core
         T GetCustomerAttribute<T>() where T : Attribute;
         List<MethodSchema> GetMethodList();
         object CreateInstance();
-        object GetPropertyValue(object obj, string propName);
         void SetPropertyValue(object obj, string propName, object val);
         object Invoke(object obj, string methodName, BeeDataAdapter dataAdapter);
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Bee.Core;
 using Bee.Data;
 using Bee.Util;
 
@@ -37,10 +36,9 @@ namespace Bee.Web
         /// </summary>
         public void Save(T obj)
         {
-            IEntityProxy entityProxy = EntityProxyManager.Instance.GetEntityProxyFromType(typeof(T));
             BeeDataAdapter data = new BeeDataAdapter();
             foreach (var property in typeof(T).GetProperties())
-                data[property.Name] = entityProxy.GetPropertyValue(obj, property.Name);
+                data[property.Name] = property.GetValue(obj);
             int id = (int)data["Id"];
             data.Remove("Id");
             using (DbSession session = this.GetDbSession(true))
