@@ -119,6 +119,7 @@ namespace Bee.CSharpSupport
         public List<string> TargetFrameworkMonikersOverride { get; } = new List<string>();
 
         bool _locked;
+        bool _setUp;
         bool _redirectMSBuildBuildTargetToBee;
 
         public bool RedirectMSBuildBuildTargetToBee
@@ -171,12 +172,11 @@ namespace Bee.CSharpSupport
 
         public NPath Setup()
         {
-            // Setup is idempotent: a second call returns the same path without writing again. It
-            // also returns early if a locking getter has already been read, even if no file has
-            // been written.
-            if (_locked)
+            // Setup is idempotent: a second call returns the same path without writing again.
+            // Reading a locking getter first does not count as a call.
+            if (_setUp)
                 return Path;
-            _locked = true;
+            _setUp = _locked = true;
 
             // We want a sdk-style project file whenever possible, as it is a lot easier to read, understand and modify. There are some cases where that is not possible, so have a fallback.
             var generator = Program.Framework.ForAny().Any(SdkStyleProjectFileContentBuilder.IsRequiredByFramework) || BeeOutputAssemblyPath != null

@@ -99,8 +99,7 @@ class SdkStyleProjectFileContentBuilder : ProjectFileContentBuilder
         if (commonItemGroup.HasElements)
             project.Add(commonItemGroup);
 
-        // Package references are left out of this block, so a package used by only some
-        // configurations is not emitted at all.
+        // What is left of each kind belongs to this configuration only.
         foreach (var config in configs)
         {
             var block = new XElement("ItemGroup");
@@ -108,6 +107,7 @@ class SdkStyleProjectFileContentBuilder : ProjectFileContentBuilder
             block.Add(contentResourcesPerConfig[config].Elements());
             block.Add(assemblyReferencesPerConfig[config].Elements());
             block.Add(projectReferencesPerConfig[config].Elements());
+            block.Add(packageReferencesPerConfig[config].Elements());
 
             if (block.HasElements)
             {

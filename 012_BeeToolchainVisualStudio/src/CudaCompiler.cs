@@ -89,7 +89,7 @@ public record CudaCompilerSettings : CLikeCompilerSettings
     /// Builds the options nvcc forwards to cl.exe. The fragments are joined with no separator, so
     /// every fragment after the first carries its own leading space.
     /// </summary>
-    IEnumerable<string> CommandLineArgumentsTranferToMsvcCompiler(NPath createOutputPchAt)
+    IEnumerable<string> CommandLineArgumentsTranferToMsvcCompiler(CudaCompiler compiler, NPath createOutputPchAt)
     {
         // A runtime value outside the four cases below yields an empty fragment.
         string runtimeStr = "";
@@ -116,7 +116,8 @@ public record CudaCompilerSettings : CLikeCompilerSettings
         yield return $" /D_SECURE_SCL={(IteratorDebugging != IteratorDebugging.None ? 1 : 0)}";
         yield return $" /D_ITERATOR_DEBUG_LEVEL={(int)IteratorDebugging}";
         yield return $" /D_HAS_ITERATOR_DEBUGGING={(IteratorDebugging == IteratorDebugging.DebuggableIterators ? 1 : 0)}";
-        yield return " /D_WIN64";
+        if (compiler.TargetArchitecture.Bits == 64)
+            yield return " /D_WIN64";
 
         if (CodeGen == CodeGen.Release)
             yield return " /O2";
@@ -194,15 +195,18 @@ public record CudaCompilerSettings : CLikeCompilerSettings
         if (CodeGen == CodeGen.Release)
             yield return "-DNDEBUG";
 
-        // -cudart static links the static CUDA runtime. -allow-unsupported-compiler lets nvcc
-        // accept host MSVC versions it does not list.
+        // -c compiles only, for every target. -cudart static links the static CUDA runtime.
+        // -allow-unsupported-compiler lets nvcc accept host MSVC versions it does not list.
+        yield return "-c";
         if (compiler.TargetArchitecture.Bits == 64)
-            yield return "-c -m64 -cudart static -maxrregcount=0 --expt-relaxed-constexpr -allow-unsupported-compiler";
+            yield return "-m64 -cudart static -maxrregcount=0 --expt-relaxed-constexpr -allow-unsupported-compiler";
 
-        yield return "-DNOMINMAX -DWIN64";
+        yield return "-DNOMINMAX";
+        if (compiler.TargetArchitecture.Bits == 64)
+            yield return "-DWIN64";
 
         string cl_flags = "";
-        foreach (var cl_flagValue in CommandLineArgumentsTranferToMsvcCompiler(createOutputPchAt))
+        foreach (var cl_flagValue in CommandLineArgumentsTranferToMsvcCompiler(compiler, createOutputPchAt))
             cl_flags += cl_flagValue;
 
         // All cl options travel as a single quoted -Xcompiler argument.

@@ -65,10 +65,9 @@ public record MsvcDynamicLibrary : DynamicLibrary
     public override IEnumerable<NPath> Files => base.Files.AppendExcludingNulls(WindowsMetadata, ImportLibrary?.Path).ToArray();
 
     /// <summary>
-    /// Unlike Files, this dereferences ImportLibrary with no null check, so it assumes an import
-    /// library was set.
+    /// Like Files, this drops a missing metadata file or import library.
     /// </summary>
-    public override NPath[] Paths => base.Paths.AppendExcludingNulls(WindowsMetadata, ImportLibrary!.Path).ToArray();
+    public override NPath[] Paths => base.Paths.AppendExcludingNulls(WindowsMetadata, ImportLibrary?.Path).ToArray();
 
     public override string ToString()
     {

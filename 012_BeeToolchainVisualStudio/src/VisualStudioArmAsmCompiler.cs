@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Bee.Core;
 using NiceIO;
 using Bee.NativeProgramSupport;
@@ -67,7 +68,9 @@ namespace Bee.Toolchain.VisualStudio
                     "/P",
                     "/nologo",
                     $"/Fi{preprocessedOutput.InQuotes(SlashMode.Native)}",
-                    "/I."
+                    "/I.",
+                    allIncludes.Select(i => $"/I{i.InQuotes(SlashMode.Native)}"),
+                    allDefines.Select(d => $"/D{d}")
                 },
                 EnvironmentVariables = { EnvironmentVariables },
                 EnvironmentVariablesWhichDontAffectOutputs = { EnvironmentVariablesWhichDontAffectOutputs },

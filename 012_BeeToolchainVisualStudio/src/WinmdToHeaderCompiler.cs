@@ -29,7 +29,7 @@ namespace Bee.Toolchain.VisualStudio
             // x64 binaries, which it can run under emulation.
             var architecture = Architecture.BestThisMachineCanRun;
             // 10.0.22621.0 SDK still does not have winmdidl.exe / midlrt.exe
-            if (Sdk.Win10SdkVersion < new Version(10, 0, 22621) && Architecture.BestThisMachineCanRun == Architecture.Arm64)
+            if (Sdk.Win10SdkVersion <= new Version(10, 0, 22621, 0) && Architecture.BestThisMachineCanRun == Architecture.Arm64)
                 architecture = Architecture.x64;
 
             var winmdidlExe = Sdk.ToolPath(architecture, "winmdidl.exe");

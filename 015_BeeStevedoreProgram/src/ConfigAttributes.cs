@@ -186,13 +186,13 @@ namespace Bee.Stevedore.Program
                 text = config.HomeFolder?.ToString() + text.Substring(1);
 
             // Empty text maps to null rather than to an empty NPath, so an unset path can be told
-            // apart. Stringify would then be handed a null.
+            // apart. Stringify writes that null back as empty text.
             return text != "" ? new NPath(text) : null;
         }
 
         public override string Stringify(object value)
         {
-            return ((NPath) value).ToString();
+            return ((NPath) value)?.ToString() ?? "";
         }
     }
 

@@ -464,6 +464,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             il2cpp.RTTI.Add(configuration => configuration.ToolChain.EnablingExceptionsRequiresRTTI);
 
             il2cpp.Libraries.Add(boehmGc);
+            il2cpp.Libraries.Add(xxHash);
             il2cpp.Libraries.Add(zLib);
             il2cpp.Libraries.Add(IfCompileDebugger, monoRuntimeDebugger);
 

@@ -190,9 +190,11 @@ public class AppleTvAppPackageFormat : AppleDeviceUnsignedBundleAppPackageFormat
 public class AppleTvToolchain : XcodeToolchain
 {
     /// <summary>
-    /// The default minimum OS of "15.0" applies whatever SDK version the xcode argument carries.
+    /// The default minimum OS is "15.0", or the SDK's own version when the xcode argument carries
+    /// an older SDK.
     /// </summary>
-    public AppleTvToolchain(AppleTvSdk xcode, string minOSVersion = "15.0", StdLib stdlib = StdLib.LibCpp) : base(xcode, minOSVersion, stdlib)
+    public AppleTvToolchain(AppleTvSdk xcode, string minOSVersion = null, StdLib stdlib = StdLib.LibCpp)
+        : base(xcode, minOSVersion ?? (xcode.Version < new Version(15, 0) ? xcode.Version.ToString() : "15.0"), stdlib)
     {
         // The get-only override can only be assigned here, so each toolchain gets its own format
         // for its lifetime.

@@ -150,8 +150,9 @@ EndGlobalSection", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespac
 
             var p = new ParsedProjectReference(kind, name, path, projectGuid)
             {
-                Configurations = configurationPerGuid[projectGuid].Distinct().Cast<IProjectConfiguration>()
-                    .ToArray()
+                // A project with no lines in the configuration section gets no configurations.
+                Configurations = (configurationPerGuid.TryGetValue(projectGuid, out var configurations) ? configurations : new List<ParsedProjectConfiguration>())
+                    .Distinct().Cast<IProjectConfiguration>().ToArray()
             };
             nonFolders.Add(projectGuid, p);
         }

@@ -49,9 +49,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
 
             // ARMv7 builds with NDK r21 do not get the highest optimization level.
             program.CompilerSettingsForClang().Add(ForMyPlatform, c => c.CodeGen != CodeGen.Debug, (config, settings) => settings.WithOptimizationLevel(IsCompilerSizeOptimizationBuggy(config) ? OptimizationLevel.Speed : OptimizationLevel.SpeedMax));
-            // In Master builds, link-time optimization is turned on only for the same ARMv7 and
+            // In Master builds, link-time optimization is turned on except for the same ARMv7 and
             // NDK r21 combination.
-            program.CompilerSettingsForClang().Add(ForMyPlatform, c => c.CodeGen == CodeGen.Master, (config, settings) => settings.WithLinkTimeOptimization(IsCompilerSizeOptimizationBuggy(config)));
+            program.CompilerSettingsForClang().Add(ForMyPlatform, c => c.CodeGen == CodeGen.Master, (config, settings) => settings.WithLinkTimeOptimization(!IsCompilerSizeOptimizationBuggy(config)));
 
             // Thumb is off for all sources by default. When a Bdwgc directory is set, the block
             // below turns it on only for krait_signal_handler.c.
@@ -72,7 +72,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
             //ARMv7 binaries can be larger than 32mb, allow for this future
             //https://developer.android.com/ndk/guides/graphics/design-considerations#plt-size limits PLT to a 32mb
             program.DynamicLinkerSettings().Add(
-                c => c.CompilationSettings.TargetBitcode && c.ToolChain.Platform == Platform && c.ToolChain.Architecture.IsArmv7,
+                c => !c.CompilationSettings.TargetBitcode && c.ToolChain.Platform == Platform && c.ToolChain.Architecture.IsArmv7,
                 settings => settings.WithCustomFlags("-Wl,--long-plt"));
 
             program.CompilerSettingsForAndroid().Add(
@@ -183,13 +183,13 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
             if (toolChainPath != null)
                 mainToolchain = cacheAndLocator.UseSpecific(toolChainPath);
 
-            // Prepend puts an item first, so the final order is the user default, then the
-            // explicitly requested toolchain, then installed NDKs from newest to oldest. Null
+            // Prepend puts an item first, so the final order is the explicitly requested
+            // toolchain, then the user default, then installed NDKs from newest to oldest. Null
             // entries are dropped and duplicates removed, and the first buildable entry in this
             // order wins.
             var ndks = cacheAndLocator.SystemInstalledSdks.OrderByDescending(s => s)
-                .Prepend(mainToolchain).Where(s => s != null)
-                .Prepend(cacheAndLocator.UserDefault).Where(s => s != null).Distinct().ToArray();
+                .Prepend(cacheAndLocator.UserDefault).Where(s => s != null)
+                .Prepend(mainToolchain).Where(s => s != null).Distinct().ToArray();
 
             // Selection depends only on CanBuild. NdkSupportedVersion appears only in the log
             // message and never rejects an NDK.

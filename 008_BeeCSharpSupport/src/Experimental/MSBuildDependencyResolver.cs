@@ -131,16 +131,16 @@ namespace Bee.CSharpSupport.Experimental
             
             var input = (programPath, msbuildConfiguration, sdk.Path);
 
+            IEnumerable<NPath> result;
             if (_alreadySetupResults.TryGetValue(input, out var preComputed))
-                return preComputed;
-            
-            IEnumerable<NPath> result = DoResolveDependencies(programPath, msbuildConfiguration, sdk);
+                result = preComputed;
+            else
+                // Stored as an array so later hits return a fixed list instead of re-running the
+                // query over the deps file. Each resolver adds its own additional dependencies.
+                result = _alreadySetupResults[input] = DoResolveDependencies(programPath, msbuildConfiguration, sdk).ToArray();
+
             if (_additionalDependencies != null)
                 result = result.Concat(_additionalDependencies);
-
-            // Stored as an array so later hits return a fixed list instead of re-running the query
-            // over the deps file and the additional dependencies.
-            _alreadySetupResults[input] = result.ToArray();
 
             return result;
         }

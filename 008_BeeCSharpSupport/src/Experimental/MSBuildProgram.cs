@@ -268,6 +268,12 @@ public class MSBuildProgram
             }
         }
 
+        if (args.SpecificRid != null)
+        {
+            invocation.Add("-r");
+            invocation.Add(args.SpecificRid);
+        }
+
         var exe = sdk.ExecuteArgsForVerb("restore", invocation.ToArray());
         var inputs = new List<NPath> {projectPath, sdk.Muxer};  
         inputs.Add(dependencies);  
@@ -278,7 +284,7 @@ public class MSBuildProgram
             Arguments = { exe.Arguments },
             EnvironmentVariables = { exe.EnvVars },
             Inputs = { inputs },
-            Outputs = { outputs.Select(f => new Output(){ Path = f, Flags = OutputFlags.RedirectedStdout | OutputFlags.DontMakeOutputDirs}) },
+            Outputs = { outputs.Select(f => new Output(){ Path = f, Flags = OutputFlags.DontMakeOutputDirs}) },
             SharedResources = { sdk.DotnetBuildServersResource.Name },
             ConcurrencyPools = { MSBuildPublishOrRestoreConcurrencyPool }
         }.With(UseMSBuildServerIfStable);

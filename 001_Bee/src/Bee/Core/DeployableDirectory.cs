@@ -24,10 +24,11 @@ public record DeployableDirectory : DeployablesCollection<DeployableDirectory, D
     /// <summary>
     /// Creates a new deployable directory with all specified files added to
     /// <see cref="DeployablesCollection{TSelf,TDeployable}.Deployables"/>. <see cref="NPath"/>s in
-    /// <paramref name="files"/> can either be absolute, or relative to <paramref name="directory"/>.
+    /// <paramref name="files"/> lie within <paramref name="directory"/> and are given the way it is,
+    /// absolute or relative to the current directory.
     /// </summary>
     /// <param name="directory">source of all files that are added to this directory</param>
-    /// <param name="files">files to add; can be either absolute, or relative to <paramref name="directory"/></param>
+    /// <param name="files">files to add; within <paramref name="directory"/>, absolute or relative to the current directory as it is</param>
     public static DeployableDirectory FromDirectoryAndFiles(NPath directory, IEnumerable<NPath> files)
     {
         // The collection initializer calls Add on the Deployables collection the instance already

@@ -15,11 +15,22 @@ namespace Bee.Core
     public class FilteredList<TKey, TValue> : IEnumerable<KeyValuePair<TKey, IEnumerable<TValue>>>
     {
         /// <summary>
-        /// The token is shared with both inner collections in the constructor, so freezing it
-        /// freezes them together. It is read there, so a token given with init is set before they
-        /// take it.
+        /// The token is shared with both inner collections, so freezing it freezes them together.
+        /// Init runs after the constructor, so a token given with init replaces the still empty
+        /// collections with ones that take it.
         /// </summary>
-        public FreezeToken FreezeToken { protected get; init; } = new FreezeToken();
+        public FreezeToken FreezeToken
+        {
+            protected get => _freezeToken;
+            init
+            {
+                _freezeToken = value;
+                _keySpecificValues = new FreezableDictionary<TKey?, KeyEntry> { FreezeToken = value };
+                _valuesForAllKeys = new FreezableList<TValue> { FreezeToken = value };
+            }
+        }
+
+        private readonly FreezeToken _freezeToken = new FreezeToken();
 
         private readonly FreezableDictionary<TKey?, KeyEntry> _keySpecificValues;
         private readonly FreezableList<TValue> _valuesForAllKeys;

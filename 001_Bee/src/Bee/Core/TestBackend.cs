@@ -89,12 +89,13 @@ namespace Bee.Core
 
         public override GraphNode AddWriteTextAction(WriteTextArgs args)
         {
-            // This action is not added to AddedActionInvocations, and its Inputs is left null.
+            // This action is not added to AddedActionInvocations, and it has no inputs.
             _addedWriteTextActions[args.Output] = args.Content;
             _targetToAction[args.Output] = new AddedActionInvocation()
             {
                 ActionName = "WriteText",
-                TargetFiles = new[] {args.Output}
+                TargetFiles = new[] {args.Output},
+                Inputs = Array.Empty<NPath>()
             };
             return default;
         }

@@ -110,7 +110,7 @@ namespace Bee.ProjectGeneration.VisualStudio
                         new XAttribute("Include", sourceFile.ToString(SlashMode.Backward)));
                     // This check must match the folder filtering above; otherwise a file could
                     // name a filter that was never declared.
-                    if (!dontPutFilesFromParentDirsInFolders || !sourceFile.Parent.ToString().Contains(".."))
+                    if (!dontPutFilesFromParentDirsInFolders || !relativeFilterPaths[index].Parent.ToString().Contains(".."))
                     {
                         sourceFileElement.Add(new XElement(ns + "Filter",
                             relativeFilterPaths[index].Parent.ToString(SlashMode.Backward)));
