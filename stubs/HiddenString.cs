@@ -1,9 +1,9 @@
 // Stand-in for the decoder of the hidden strings in ControllerInfo, which the first commit lacks: it
 // decodes nothing and returns its argument unchanged.
-namespace f
+namespace Bee.Strings
 {
-    internal static class Apa4n0P5g
+    internal static class StringDecoder
     {
-        internal static string AGg8jJRc3qf0FI(string text) => text;
+        internal static string Decode(string text) => text;
     }
 }

@@ -44,14 +44,14 @@ namespace JsonEscaping
             {
                 // Both quote kinds are handled here, so the same routine serves single-quoted char
                 // literals and double-quoted string literals.
-                case '\'':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("JwA=")); break;
-                case '\\':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XABcAA==")); break;
-                case '\b':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XABiAA==")); break;
-                case '\t':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XAB0AA==")); break;
-                case '\n':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XABuAA==")); break;
-                case '\f':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XABmAA==")); break;
-                case '\r':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XAByAA==")); break;
-                case '\"':   writer.Write(Literals.Base64Utf16Decoder.AGu07aXCm("XAAiAA==")); break;
+                case '\'':   writer.Write(Literals.Base64Utf16Decoder.Decode("JwA=")); break;
+                case '\\':   writer.Write(Literals.Base64Utf16Decoder.Decode("XABcAA==")); break;
+                case '\b':   writer.Write(Literals.Base64Utf16Decoder.Decode("XABiAA==")); break;
+                case '\t':   writer.Write(Literals.Base64Utf16Decoder.Decode("XAB0AA==")); break;
+                case '\n':   writer.Write(Literals.Base64Utf16Decoder.Decode("XABuAA==")); break;
+                case '\f':   writer.Write(Literals.Base64Utf16Decoder.Decode("XABmAA==")); break;
+                case '\r':   writer.Write(Literals.Base64Utf16Decoder.Decode("XAByAA==")); break;
+                case '\"':   writer.Write(Literals.Base64Utf16Decoder.Decode("XAAiAA==")); break;
                 // Each call writes the character straight to the writer, so the caller controls
                 // buffering and where output goes.
                 default:    writer.Write(c); break;

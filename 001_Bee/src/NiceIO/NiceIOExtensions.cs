@@ -8,7 +8,7 @@ namespace NiceIO
     {
         // Need to use this function because .NET's FileSystemInfo.ResolveLinkTarget doesn't actually
         // resolve symlinks of any kind https://github.com/dotnet/runtime/issues/30740
-        [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "realpath")]
+        [DllImport("libc", EntryPoint = "realpath")]
         static extern IntPtr realpath(
             [In][MarshalAs(UnmanagedType.LPUTF8Str)] string path,
             [Out] byte[] buf);
@@ -27,7 +27,7 @@ namespace NiceIO
                 return path;
             // The result ends at the first zero byte, where realpath terminates the string it
             // writes into the buffer; bytes after it are unused.
-            return System.Text.Encoding.UTF8.GetString(buffer, 0, System.Array.IndexOf(buffer, (byte)0));
+            return System.Text.Encoding.UTF8.GetString(buffer, 0, Array.IndexOf(buffer, (byte)0));
         }
 
         /// <summary>

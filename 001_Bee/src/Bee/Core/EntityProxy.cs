@@ -19,7 +19,7 @@ namespace Bee.Core
             this.type = type;
         }
 
-        public T GetCustomerAttribute<T>() where T : Attribute => this.type.GetCustomAttribute<T>();
+        public T GetCustomAttribute<T>() where T : Attribute => this.type.GetCustomAttribute<T>();
 
         public List<MethodSchema> GetMethodList() => this.type.GetMethods().Select(m => new MethodSchema(m)).ToList();
 

@@ -17,8 +17,7 @@ namespace Bee.Core
         {
             // Under contention the factory may run more than once, but only one proxy is stored
             // and returned for each type.
-            var entityProxy = this._contexts.GetOrAdd(entityType, (type) => new EntityProxy(type));
-            return entityProxy;
+            return this._contexts.GetOrAdd(entityType, type => new EntityProxy(type));
         }
         
         /// <summary>

@@ -8,7 +8,7 @@ namespace Bee.Core
     /// </summary>
     public interface IEntityProxy
     {
-        T GetCustomerAttribute<T>() where T : Attribute;
+        T GetCustomAttribute<T>() where T : Attribute;
         List<MethodSchema> GetMethodList();
         object CreateInstance();
         void SetPropertyValue(object obj, string propName, object val);

@@ -14,6 +14,6 @@ namespace Bee.Core
 
         public string Name => this.MethodInfo.Name;
 
-        public T GetCustomerAttribute<T>() where T : Attribute => this.MethodInfo.GetCustomAttribute<T>();
+        public T GetCustomAttribute<T>() where T : Attribute => this.MethodInfo.GetCustomAttribute<T>();
     }
 }

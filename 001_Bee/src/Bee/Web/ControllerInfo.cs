@@ -1,12 +1,11 @@
 using System;
 using System.Web;
-using Bee.Web;
 using Bee.Util;
+using Bee.Strings;
 
 namespace Bee.Web
 {
     using Bee.Core;
-    using Bee;
 
     internal class ControllerInfo
     {
@@ -31,17 +30,17 @@ namespace Bee.Web
                 this.LowerName = this.Name.ToLower();
 
                 IEntityProxy entityProxy = EntityProxyManager.Instance.GetEntityProxyFromType(controllerType);
-                this.IsDefaultController = entityProxy.GetCustomerAttribute<DefaultControllerAttribute>() != null;
+                this.IsDefaultController = entityProxy.GetCustomAttribute<DefaultControllerAttribute>() != null;
 
                 //查找默认Action
                 this.DefaultAction = "Index";
-                ActionAttribute container;
+                ActionAttribute actionAttribute;
                 foreach (MethodSchema m in entityProxy.GetMethodList())
                 {
-                    container = m.GetCustomerAttribute<ActionAttribute>();
-                    if (container != null)
+                    actionAttribute = m.GetCustomAttribute<ActionAttribute>();
+                    if (actionAttribute != null)
                     {
-                        if (container.DefaultFlag)
+                        if (actionAttribute.DefaultFlag)
                         {
                             this.DefaultAction = m.Name;
                             break;
@@ -69,7 +68,7 @@ namespace Bee.Web
             string typeName = this.ControllerType.Name;
             // When the type name ends with the suffix checked here, its last ten characters are
             // dropped. Otherwise the full type name is used.
-            if (typeName.EndsWith(global::f.Apa4n0P5g.AGg8jJRc3qf0FI("QwBvAG4AdAByAG8AbABsAGUAcgA=")))
+            if (typeName.EndsWith(StringDecoder.Decode("QwBvAG4AdAByAG8AbABsAGUAcgA=")))
                 { return typeName.Substring(0, typeName.Length - 10); } else return typeName;
         }
 
