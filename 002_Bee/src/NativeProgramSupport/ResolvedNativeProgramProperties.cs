@@ -183,12 +183,12 @@ namespace Bee.NativeProgramSupport
         /// per-file values. For example, defines become property-set defines, then the program's
         /// defines, then per-file defines, followed by those from dependencies.
         /// </summary>
-        IEnumerable<T> Resolve<T>(Func<NativeProgramProperties, NativeProgramProperties.PerFileFilteredValues<T>> propertiesData, IEnumerable<T> programData1, KeyedCollectionWithConditions<NPath, T, NativeProgramConfiguration> programData2, NPath file)
+        IEnumerable<T> Resolve<T>(Func<NativeProgramProperties, NativeProgramProperties.PerFileFilteredValues<T>> propertiesData, IEnumerable<T> programWideData, KeyedCollectionWithConditions<NPath, T, NativeProgramConfiguration> programPerFileData, NPath file)
         {
             var res = new List<T>();
             res.AddRange(Properties.SelectMany(p => propertiesData(p).For(file, Configuration)));
-            res.AddRange(programData1);
-            res.AddRange(file == null ? Array.Empty<T>() : programData2.For(file, Configuration));
+            res.AddRange(programWideData);
+            res.AddRange(file == null ? Array.Empty<T>() : programPerFileData.For(file, Configuration));
             return res;
         }
 
