@@ -100,7 +100,7 @@ namespace Bee.Toolchain.EmbeddedLinux
         NPath ProvideLLVMPath()
         {
             // First check if BEE_EMBEDDEDLINUX_LLVM env var is set. If so, use the specified SDK if it exists.
-            var llvmEnvRootPath = System.Environment.GetEnvironmentVariable("BEE_EMBEDDEDLINUX_LLVM");
+            var llvmEnvRootPath = Environment.GetEnvironmentVariable("BEE_EMBEDDEDLINUX_LLVM");
             NPath llvmPath = null;
 
             if (llvmEnvRootPath != null)
@@ -115,7 +115,7 @@ namespace Bee.Toolchain.EmbeddedLinux
                 }
                 else
                 {
-                    System.Console.WriteLine($"Warning: BEE_EMBEDDEDLINUX_LLVM is set, but llvm is not found in {llvmEnvPath}. Stevedore artifact would be used if required.");
+                    Console.WriteLine($"Warning: BEE_EMBEDDEDLINUX_LLVM is set, but llvm is not found in {llvmEnvPath}. Stevedore artifact would be used if required.");
                 }
             }
 
@@ -129,7 +129,7 @@ namespace Bee.Toolchain.EmbeddedLinux
         public override IEnumerable<EmbeddedLinuxSdk> Provide()
         {
             // First check if BEE_EMBEDDEDLINUX_SDKROOT env var is set. If so, use the specified SDK if it exists.
-            var sdkEnvRootPath = System.Environment.GetEnvironmentVariable("BEE_EMBEDDEDLINUX_SDKROOT");
+            var sdkEnvRootPath = Environment.GetEnvironmentVariable("BEE_EMBEDDEDLINUX_SDKROOT");
             var llvmPath = ProvideLLVMPath();
 
             foreach (var sdkInformation in SDKArtifacts)
@@ -146,7 +146,7 @@ namespace Bee.Toolchain.EmbeddedLinux
                     }
                     else
                     {
-                        System.Console.WriteLine($"Warning: BEE_EMBEDDEDLINUX_SDKROOT is set, but SDK for {sdkInformation.Architecture.DisplayName} is not found in {sdkEnvPath}. Stevedore artifact would be used if required.");
+                        Console.WriteLine($"Warning: BEE_EMBEDDEDLINUX_SDKROOT is set, but SDK for {sdkInformation.Architecture.DisplayName} is not found in {sdkEnvPath}. Stevedore artifact would be used if required.");
                     }
                 }
 
@@ -200,14 +200,12 @@ namespace Bee.Toolchain.EmbeddedLinux
 
             internal static StevedoreArtifact Toolchain()
             {
-                var name = ToolchainArtifactName();
-                return k_Artifacts.GetValueOrDefault(name);
+                return k_Artifacts.GetValueOrDefault(ToolchainArtifactName());
             }
 
             internal static StevedoreArtifact Sdk(Architecture architecture)
             {
-                var name = SdkArtifactName(architecture);
-                return k_Artifacts.GetValueOrDefault(name);
+                return k_Artifacts.GetValueOrDefault(SdkArtifactName(architecture));
             }
         }
 

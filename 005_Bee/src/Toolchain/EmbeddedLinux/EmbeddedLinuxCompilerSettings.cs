@@ -17,16 +17,14 @@ namespace Bee.Toolchain.EmbeddedLinux
     {
         protected override NPath GccToolchain(ClangCompiler compiler)
         {
-            var embeddedLinuxSdk = compiler.Sdk;
             // The cast throws InvalidCastException for an SDK of another type. The ?. only turns a
             // null Sdk into a null result.
-            return ((EmbeddedLinuxSdk)embeddedLinuxSdk)?.GccToolchain;
+            return ((EmbeddedLinuxSdk)compiler.Sdk)?.GccToolchain;
         }
 
         protected override string Target(ClangCompiler compiler)
         {
-            var embeddedLinuxSdk = compiler.Sdk;
-            return ((EmbeddedLinuxSdk)embeddedLinuxSdk)?.Target;
+            return ((EmbeddedLinuxSdk)compiler.Sdk)?.Target;
         }
 
         /// <summary>

@@ -163,8 +163,7 @@ namespace Bee.Toolchain.EmbeddedLinux
             // Armv7 also silences return-type warnings.
             if (config.ToolChain.Architecture.IsArmv7)
             {
-                var newWarnings = new List<string>{ "return-type" };
-                warnings.AddRange(newWarnings);
+                warnings.Add("return-type");
             }
 
             return warningAndPolicies != null
@@ -180,8 +179,7 @@ namespace Bee.Toolchain.EmbeddedLinux
         {
             if (builtNativeProgram.Symbols.Deployables.Count > 0)
             {
-                var symbolDep = builtNativeProgram.Symbols.Deployables.First();
-                return symbolDep.Path;
+                return builtNativeProgram.Symbols.Deployables.First().Path;
             }
 
             return builtNativeProgram.Path;

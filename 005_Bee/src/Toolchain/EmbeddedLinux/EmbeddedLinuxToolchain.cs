@@ -117,7 +117,7 @@ namespace Bee.Toolchain.EmbeddedLinux
         /// Position-independent executables are requested only for 64-bit targets; 32-bit targets
         /// are linked without PIE.
         /// </summary>
-        public EmbeddedLinuxExecutableFormat(Bee.Toolchain.LLVM.LLVMDynamicLinker linker, Architecture arch) : base(
+        public EmbeddedLinuxExecutableFormat(LLVMDynamicLinker linker, Architecture arch) : base(
             linker
                 .AsPositionIndependentExecutable(arch.Bits != 32)
                 .WithStaticCppRuntime(true)
@@ -133,7 +133,7 @@ namespace Bee.Toolchain.EmbeddedLinux
     {
         public override string Extension { get; } = "so";
 
-        public EmbeddedLinuxDynamicLibraryFormat(Bee.Toolchain.LLVM.LLVMDynamicLinker linker) : base(
+        public EmbeddedLinuxDynamicLibraryFormat(LLVMDynamicLinker linker) : base(
             linker
                 .AsDynamicLibrary()
                 .WithStaticCppRuntime(true)
