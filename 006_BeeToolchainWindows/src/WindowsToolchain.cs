@@ -28,7 +28,7 @@ namespace Bee.Toolchain.Windows
         {
             ExecutableFormat = new WindowsExecutableFormat(this);
             DynamicLibraryFormat = new WindowsDynamicLibraryFormat(this);
-            AppPackageFormat = new NativeProgramSupport.FolderWithExecutableAppPackageFormat();
+            AppPackageFormat = new FolderWithExecutableAppPackageFormat();
         }
 
         /// <summary>
