@@ -439,8 +439,8 @@ namespace Bee.CSharpSupport
             // A file group that supplies its own MSBuild elements is used as given; otherwise each
             // file becomes Compile if it is a .cs file and compiling is asked for, or None.
             return oneOrMoreFiles.CustomMSBuildElements(_projectFile.Path.Parent) ??
-                   (from src2 in oneOrMoreFiles.GetFiles()
-                       select FileNodeFor(src2, compileIfCsFile && src2.HasExtension(".cs") ? "Compile" : "None"));
+                   (from file in oneOrMoreFiles.GetFiles()
+                       select FileNodeFor(file, compileIfCsFile && file.HasExtension(".cs") ? "Compile" : "None"));
         }
 
         protected XElement FileNodeFor(NPath file, string action, NPath specificLink = null)

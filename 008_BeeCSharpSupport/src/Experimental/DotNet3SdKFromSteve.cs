@@ -6,7 +6,7 @@ using Bee.Tools;
 
 namespace Bee.CSharpSupport.Experimental;
 
-internal class DotNet3SdKFromSteve : DotNetSdk
+internal class DotNet3SdkFromSteve : DotNetSdk
 {
     /// <summary>
     /// Hard-coded to match the Version passed to the base constructor; both must change together.
@@ -16,7 +16,7 @@ internal class DotNet3SdKFromSteve : DotNetSdk
     /// <summary>
     /// The SDK root is the path of the fetched artifact rather than a system install.
     /// </summary>
-    public DotNet3SdKFromSteve() : base(new Version(3, 1, 101), Artifact.Path)
+    public DotNet3SdkFromSteve() : base(new Version(3, 1, 101), Artifact.Path)
     {}
 
     private static StevedoreArtifact Artifact
