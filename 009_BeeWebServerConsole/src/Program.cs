@@ -36,8 +36,7 @@ namespace BeeWebServerConsole
         private static void Run(string application, string param)
         {
             var p = new Process();
-            var s = new ProcessStartInfo(application, param);
-            p.StartInfo = s;
+            p.StartInfo = new ProcessStartInfo(application, param);
             p.Start();
         }
     }
