@@ -15,7 +15,7 @@ public class SiteFixture
 
     public SiteFixture()
     {
-        var built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/", "/009_BeeWebServerConsole/"), "InnerWeb");
+        var built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/", "/BeeWebServerConsole/"), "InnerWeb");
         var site = Path.Combine(Path.GetTempPath(), "bee-site-" + Guid.NewGuid().ToString("N"));
         foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
         {
