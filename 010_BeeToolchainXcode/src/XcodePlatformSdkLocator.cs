@@ -73,13 +73,13 @@ namespace Bee.Toolchain.Xcode
             try {
                 // plutil converts the property list to JSON on stdout so it can be read with
                 // Newtonsoft.Json regardless of its binary or XML storage format.
-                var dict = JObject.Parse(Shell.Execute("/usr/bin/plutil", $"-convert json -o - -- {SettingsPListPathFor(path).InQuotes()}").StdOut);
+                var dict = JObject.Parse(Shell.Execute("/usr/bin/plutil", $"-convert json -o - -- {settingsPListPath.InQuotes()}").StdOut);
 
                 if (!dict.TryGetValue("Version", out var version) ||
                     !System.Version.TryParse(version.ToString(), out var parsedVersion))
                     return null;
                  
-                 return new XcodePlatformSdk(path, PlatformSdkIdentifier, parsedVersion, false); // system sdks are never downloadable
+                return new XcodePlatformSdk(path, PlatformSdkIdentifier, parsedVersion, false); // system sdks are never downloadable
             } catch (Newtonsoft.Json.JsonReaderException) {
                 return null;
             }
