@@ -89,7 +89,7 @@ public record CudaCompilerSettings : CLikeCompilerSettings
     /// Builds the options nvcc forwards to cl.exe. The fragments are joined with no separator, so
     /// every fragment after the first carries its own leading space.
     /// </summary>
-    IEnumerable<string> CommandLineArgumentsTranferToMsvcCompiler(CudaCompiler compiler, NPath createOutputPchAt)
+    IEnumerable<string> CommandLineArgumentsTransferToMsvcCompiler(CudaCompiler compiler, NPath createOutputPchAt)
     {
         // A runtime value outside the four cases below yields an empty fragment.
         string runtimeStr = "";
@@ -206,7 +206,7 @@ public record CudaCompilerSettings : CLikeCompilerSettings
             yield return "-DWIN64";
 
         string cl_flags = "";
-        foreach (var cl_flagValue in CommandLineArgumentsTranferToMsvcCompiler(compiler, createOutputPchAt))
+        foreach (var cl_flagValue in CommandLineArgumentsTransferToMsvcCompiler(compiler, createOutputPchAt))
             cl_flags += cl_flagValue;
 
         // All cl options travel as a single quoted -Xcompiler argument.
@@ -225,13 +225,11 @@ public static class CudaCompilerSettingsExtensions
 {
     public static T WithPDB<T>(this T _this, NPath pdb) where T : CudaCompilerSettings
     {
-        var value = (T)((CudaCompilerSettings)_this with { PDB = pdb });
-        return value;
+        return (T)((CudaCompilerSettings)_this with { PDB = pdb });
     }
 
     public static T WithCompilerRuntimeLibrary<T>(this T _this, CompilerRuntimeLibrary value) where T : CudaCompilerSettings
     {
-        var value1 = (T)((CudaCompilerSettings)_this with { CompilerRuntimeLibrary = value });
-        return value1;
+        return (T)((CudaCompilerSettings)_this with { CompilerRuntimeLibrary = value });
     }
 }
