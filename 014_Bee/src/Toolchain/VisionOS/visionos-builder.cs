@@ -15,7 +15,7 @@ namespace Bee.Toolchain.VisionOS
     /// </summary>
     public class VisionOSAppPackageFormat : AppleDeviceUnsignedBundleAppPackageFormat
     {
-        protected override AppManifestSettings DefaultManifestSettingsFor(  SpecificAppPackage package,   Sdk sdk,  Architecture[] supportedArchitectures)
+        protected override AppManifestSettings DefaultManifestSettingsFor(SpecificAppPackage package, Sdk sdk, Architecture[] supportedArchitectures)
         {
             var settings = base.DefaultManifestSettingsFor(package, sdk, supportedArchitectures);
             // The cast throws if the base settings are not AppleDeviceAppPListManifestSettings.
