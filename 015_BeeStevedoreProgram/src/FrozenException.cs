@@ -7,7 +7,7 @@ namespace Bee.Stevedore.Program
     /// </summary>
     public class FrozenException : InvalidOperationException
     {
-        public FrozenException(String message) : base(message)
+        public FrozenException(string message) : base(message)
         { }
     }
 }

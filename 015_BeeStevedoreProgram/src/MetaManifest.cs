@@ -153,7 +153,7 @@ namespace Bee.Stevedore.Program
         /// </summary>
         public MetaManifest(string purpose, bool fallbackToBuiltIn = true)
         {
-            var envVar = System.Environment.GetEnvironmentVariable(BeeMetaManifestVariable);
+            var envVar = Environment.GetEnvironmentVariable(BeeMetaManifestVariable);
             bool customManifestIsSpecifiedViaVariable = !string.IsNullOrEmpty(envVar);
             // The environment variable takes precedence over a file next to the executable when
             // both exist.

@@ -340,7 +340,7 @@ namespace Bee.Stevedore.Program
             StringBuilder adHoc = new StringBuilder(1024);
             if (!humanReadable)
                 adHoc.Append('{');
-            foreach (var field in typeof(StevedoreTelemetry).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+            foreach (var field in typeof(StevedoreTelemetry).GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 // Every public instance field must carry TelemetryAttribute, otherwise the cast
                 // yields null and the next line throws.
@@ -441,7 +441,7 @@ namespace Bee.Stevedore.Program
             {
                 string stevePath = typeof(StevedoreProgram).Assembly.Location;
                 string dotnetExe = Paths.DotNetExe.InQuotesResolved();
-                var sb = new System.Text.StringBuilder(dotnetExe.Length + stevePath.Length + 24);
+                var sb = new StringBuilder(dotnetExe.Length + stevePath.Length + 24);
                 sb.Append(dotnetExe);
                 sb.Append(" \"");
                 sb.Append(stevePath);
