@@ -6,7 +6,7 @@ namespace Bee.DotNet
     /// <summary>
     /// Obsolete with error=true makes any use fail to compile, naming Bee.Core.DeployableFile.
     /// </summary>
-    [Obsolete("Bee.DotNet." + nameof(DeployableFile) + " moved to Bee.Core." + nameof(DeployableFile) + ". (UnityUpgradable) -> [Bee.Core] Bee.Core." + nameof(DeployableFile) + "", true)]
+    [Obsolete("Bee.DotNet." + nameof(DeployableFile) + " moved to Bee.Core." + nameof(DeployableFile) + ". (UnityUpgradable) -> [Bee.Core] Bee.Core." + nameof(DeployableFile), true)]
     class DeployableFile
     {
     }
