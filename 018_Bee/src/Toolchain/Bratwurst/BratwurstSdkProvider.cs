@@ -20,16 +20,16 @@ namespace Bee.Toolchain.Bratwurst
 
             // Xcode 14.3 bundles the 16.4 SDK; the version passed below must match the archive
             // contents.
-            var bratwurstArtifactFor_x_y = StevedoreArtifact.UnityInternal("bratwurst-toolchain/14.3_14E222b_16.4_056c49acb8951cb45898dacbdd40f4a007074c41edd904654cf4fc42e616f43f.7z");
-            var xcode14_3 = new XcodeInstallation(bratwurstArtifactFor_x_y.Path + "/Xcode.app", new Version(14, 3, 0), followSelectSymlink: true);
+            var bratwurstArtifactFor_14_3 = StevedoreArtifact.UnityInternal("bratwurst-toolchain/14.3_14E222b_16.4_056c49acb8951cb45898dacbdd40f4a007074c41edd904654cf4fc42e616f43f.7z");
+            var xcode14_3 = new XcodeInstallation(bratwurstArtifactFor_14_3.Path + "/Xcode.app", new Version(14, 3, 0), followSelectSymlink: true);
             // Each archive yields one device SDK on Arm64 and one simulator SDK on x64, in that
             // order.
             yield return new BratwurstSdk(xcode14_3, XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.BratwurstArm64).PackagedDefaultFrom(xcode14_3, new Version(16, 4)), Architecture.Arm64);
             yield return new BratwurstSdk(xcode14_3, XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.BratwurstSimulatorX64).PackagedDefaultFrom(xcode14_3, new Version(16, 4)), Architecture.x64);
 
             // Xcode 13.2.1 bundles the 15.2 SDK, backing the Sdk_15_2 selectors.
-            var bratwurstArtifactFor_12_8 = StevedoreArtifact.UnityInternal("bratwurst-toolchain/13.2.1_13C100_15.2_aae19d554ce6986cc87363f9370a311288146e99e5b6589fada1624b8810140d.7z");
-            var xcode13_2 = new XcodeInstallation(bratwurstArtifactFor_12_8.Path + "/Xcode.app", new Version(13, 2, 1), followSelectSymlink: true);
+            var bratwurstArtifactFor_13_2 = StevedoreArtifact.UnityInternal("bratwurst-toolchain/13.2.1_13C100_15.2_aae19d554ce6986cc87363f9370a311288146e99e5b6589fada1624b8810140d.7z");
+            var xcode13_2 = new XcodeInstallation(bratwurstArtifactFor_13_2.Path + "/Xcode.app", new Version(13, 2, 1), followSelectSymlink: true);
             yield return new BratwurstSdk(xcode13_2, XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.BratwurstArm64).PackagedDefaultFrom(xcode13_2, new Version(15, 2)), Architecture.Arm64);
             yield return new BratwurstSdk(xcode13_2, XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.BratwurstSimulatorX64).PackagedDefaultFrom(xcode13_2, new Version(15, 2)), Architecture.x64);
         }
