@@ -56,8 +56,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         {
             EnvironmentData = environmentData;
             PlatformBuildLogics = platformBuildLogics;
-            Unity.IL2CPP.Bee.BuildLogic.MonoBuildLogic monoLogic =
-                new Unity.IL2CPP.Bee.BuildLogic.MonoBuildLogic(Il2CppDistributionDirectory);
+            var monoLogic = new MonoBuildLogic(Il2CppDistributionDirectory);
 
             ReusableNativePrograms = new()
             {
