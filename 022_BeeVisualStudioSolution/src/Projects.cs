@@ -133,7 +133,7 @@ EndGlobalSection", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespac
 
         state.folders = new Dictionary<Guid, string>();
 
-        var nonFolders = new Dictionary<System.Guid, IProjectFile>();
+        var nonFolders = new Dictionary<Guid, IProjectFile>();
         foreach (Match match in projectMatchesInFile)
         {
             var kind = Guid.Parse(match.Groups["kind"].Value);
