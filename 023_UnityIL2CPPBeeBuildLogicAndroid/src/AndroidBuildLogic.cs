@@ -258,7 +258,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
             // Shared libraries get a per-platform-name subdirectory so that outputs for different
             // architectures do not collide.
             if (builtNativeProgram is DynamicLibrary)
-                return (outputDir.Combine(config.PlatformName));
+                return outputDir.Combine(config.PlatformName);
             return outputDir;
         }
 
