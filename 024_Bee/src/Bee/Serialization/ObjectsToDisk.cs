@@ -73,7 +73,7 @@ namespace Bee.Serialization
     public sealed class ObjectsFromDisk
     {
         private readonly NPath _inputDataFile;
-        private Dictionary<string, TinyJson.JSONParser.RawJsonData> _storage { get; set; } = new Dictionary<string, TinyJson.JSONParser.RawJsonData>();
+        private Dictionary<string, JSONParser.RawJsonData> _storage { get; set; } = new Dictionary<string, JSONParser.RawJsonData>();
 
         private ObjectsFromDisk()
         {
@@ -86,7 +86,7 @@ namespace Bee.Serialization
             // A null path or a missing file leaves storage empty, so every lookup returns false.
             if (inputDataFile != null && inputDataFile.FileExists())
             {
-                _storage = JSONParser.FromJson<Dictionary<string, TinyJson.JSONParser.RawJsonData>>(inputDataFile.ReadAllText());
+                _storage = JSONParser.FromJson<Dictionary<string, JSONParser.RawJsonData>>(inputDataFile.ReadAllText());
                 if (_storage == null)
                     throw new ArgumentException($"The contents of {inputDataFile} could not be parsed");
             }
@@ -100,7 +100,7 @@ namespace Bee.Serialization
         {
             return new ObjectsFromDisk()
             {
-                _storage = JSONParser.FromJson<Dictionary<string, TinyJson.JSONParser.RawJsonData>>(payload)
+                _storage = JSONParser.FromJson<Dictionary<string, JSONParser.RawJsonData>>(payload)
             };
         }
         
@@ -127,7 +127,7 @@ namespace Bee.Serialization
             // falls back to empty.
             if (_storage == null)
             {
-                _storage = _inputDataFile != null ? JSONParser.FromJson<Dictionary<string, TinyJson.JSONParser.RawJsonData>>(_inputDataFile.ReadAllText()) : new Dictionary<string, TinyJson.JSONParser.RawJsonData>();
+                _storage = _inputDataFile != null ? JSONParser.FromJson<Dictionary<string, JSONParser.RawJsonData>>(_inputDataFile.ReadAllText()) : new Dictionary<string, JSONParser.RawJsonData>();
             }
 
             if (_storage.TryGetValue(type.FullName, out var raw))
