@@ -17,7 +17,7 @@ namespace Unity.IL2CPP.Compile
             var buildStateDir = il2CppCommandLineArguments.SettingsForConversionAndCompilation.Cachedirectory?.ToNPath().Combine("buildstate");
             // A cache directory is required; without one the build has nowhere to keep state and
             // an ArgumentException is thrown.
-            var buildStateDirectory = (buildStateDir?.MakeAbsolute().EnsureDirectoryExists()) ?? throw new ArgumentException("Cachedirectory needs to be set");
+            var buildStateDirectory = buildStateDir?.MakeAbsolute().EnsureDirectoryExists() ?? throw new ArgumentException("Cachedirectory needs to be set");
             string dagFileJson;
             global::Bee.BeeDriver.BeeDriverResult result;
             using (tinyProfiler.Section("BeeDriverRunner.ExecuteIl2Cpp"))
