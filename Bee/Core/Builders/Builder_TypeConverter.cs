@@ -16,7 +16,7 @@ namespace Bee.Core.Builders
             // boxed int then unboxes to int? through the cast.
             var ct = Nullable.GetUnderlyingType(tt) ?? tt; 
             if (ct == typeof(String))
-                return obj => (T)(object)obj?.ToString();
+                return obj => (T)(object)(obj?.ToString());
             if (ct == typeof(Guid))
                 return obj => (T)(object)Guid.Parse(obj.ToString());
             if (ct == typeof(Int32))
